@@ -97,6 +97,14 @@ namespace AspIdentityWeb1.Models {
       return user;
     }
   }
+  public class ApplicationUserCreateViewModel : ApplicationUserEditViewModel {
+    [DataType(DataType.Password)]
+    [Required]
+    public string Password { get; set; }
+    public ApplicationUser ToApplicationUser() {
+      return ToApplicationUser(null);
+    }
+  }
   public class UserRoleEditViewModel {
     public string UserName { get; set; }
     public string[] AvailableRoles { get; set; }

@@ -1,0 +1,1 @@
+<%@ Application Inherits="AspIdentityWeb1.MvcApplication" Language="C#" %>
