@@ -381,7 +381,8 @@ namespace AspIdentityWeb1.Controllers
 
             UserRoleEditViewModel roleModel = GetUserViewModel(user);
             // Diffs the stored membership against the posted selection, so only changed roles are
-            // touched; a null SelectedRoles from an all-unchecked form throws here.
+            // touched; an all-unchecked form posts no SelectedRoles, which means none.
+            model.SelectedRoles = model.SelectedRoles ?? new string[] { };
             string[] rolesToRemove = roleModel.AssignedRoles.Where(r => !model.SelectedRoles.Contains(r)).ToArray();
             string[] rolesToAdd = model.SelectedRoles.Where(r => !roleModel.AssignedRoles.Contains(r)).ToArray();
 
@@ -415,13 +416,15 @@ namespace AspIdentityWeb1.Controllers
                         }
                         if (result2)
                         {
-                            // AddToRolesAsync is called even when rolesToAdd is empty, and Commit
-                            // follows whatever it returns; result2 from this call is only
-                            // consulted in finally.
+                            // AddToRolesAsync is called even when rolesToAdd is empty; Commit
+                            // follows only its success, else finally rolls back.
                             result = await UserManager.AddToRolesAsync(user.Id, rolesToAdd);
                             result2 = result.Succeeded;
-                            PostSuccessMessage("User's roles modified successfully!");
-                            transaction.Commit();
+                            if (result2)
+                            {
+                                PostSuccessMessage("User's roles modified successfully!");
+                                transaction.Commit();
+                            }
                         }
                     }
                     catch (Exception)
