@@ -7,10 +7,8 @@ using System.Web.Mvc;
 
 namespace AspIdentityWeb1.Controllers
 {
-    /// <summary>
-    /// The managers work on the request's ApplicationDbContext; messages are kept in TempData so
-    /// that they survive a redirect, and the layout shows them.
-    /// </summary>
+    // The managers work on the request's ApplicationDbContext; messages are kept in TempData so
+    // that they survive a redirect, and the layout shows them.
     public class IdentityBaseController : Controller
     {
         protected UserManager<ApplicationUser> UserManager
