@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -47,9 +49,10 @@ namespace AspIdentityWeb1.Tests
             {
                 admin.CreateUser(Site.Unique("page"), "page@example.com");
             }
-            var first = Regex.Matches(admin.Get("/Users/List/1"), "href=\"/Users/Index/([^\"]+)\"").Cast<Match>().Select(m => m.Value).ToList();
+            Func<string, List<string>> rows = page => Regex.Matches(admin.Get(page), "href=\"/Users/Index/[^\"]+\"").Cast<Match>().Select(m => m.Value).ToList();
+            var first = rows("/Users/List/1");
             Assert.Contains("href=\"/Users/List/2\"", admin.Page);
-            var second = Regex.Matches(admin.Get("/Users/List/2"), "href=\"/Users/Index/([^\"]+)\"").Cast<Match>().Select(m => m.Value).ToList();
+            var second = rows("/Users/List/2");
             Assert.Equal(20, first.Count);
             Assert.NotEmpty(second);
             Assert.Empty(first.Intersect(second));
