@@ -8,6 +8,7 @@ using System.Web;
 using System.Web.Configuration;
 using System.Web.Mvc;
 using System.Web.Routing;
+using System.Web.Security;
 
 namespace AspIdentityWeb1
 {
@@ -40,14 +41,21 @@ namespace AspIdentityWeb1
             new HttpContextWrapper(Context).GetOwinContext().Set(ApplicationDbContext.Create());
         }
 
-        // The signed-in user's stored roles are read on every request, so role changes hold at once.
+        // The signed-in user's stored roles are read on every request, so role changes hold at once;
+        // a sign-in whose user is gone or has a new SecurityStamp ends.
         protected void Application_PostAuthenticateRequest()
         {
             if (Request.IsAuthenticated)
             {
                 var context = new HttpContextWrapper(Context).GetOwinContext().Get<ApplicationDbContext>();
-                var roleIds = context.Users.Where(u => u.UserName == User.Identity.Name).ToList()
-                    .SelectMany(u => u.Roles).Select(ur => ur.RoleId).ToList();
+                var users = context.Users.Where(u => u.UserName == User.Identity.Name).ToList();
+                if (!users.Any(u => u.SecurityStamp == ((FormsIdentity)User.Identity).Ticket.UserData))
+                {
+                    FormsAuthentication.SignOut();
+                    Context.User = new GenericPrincipal(new GenericIdentity(""), new string[] { });
+                    return;
+                }
+                var roleIds = users.SelectMany(u => u.Roles).Select(ur => ur.RoleId).ToList();
                 string[] roles = context.Roles.Where(r => roleIds.Contains(r.Id)).Select(r => r.Name).ToArray();
                 Context.User = new GenericPrincipal(User.Identity, roles);
             }

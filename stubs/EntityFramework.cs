@@ -24,6 +24,7 @@ namespace Microsoft.AspNet.Identity.EntityFramework
         public bool PhoneNumberConfirmed { get; set; }
         public bool TwoFactorEnabled { get; set; }
         public string PasswordHash { get; set; }
+        public string SecurityStamp { get; set; }
         public ICollection<IdentityUserRole> Roles
         {
             get { return Database.UserRoles.Where(ur => ur.UserId == Id).ToList(); }

@@ -58,6 +58,21 @@ namespace Microsoft.AspNet.Identity
         }
     }
 
+    public class MinimumLengthValidator
+    {
+        private readonly int requiredLength;
+
+        public MinimumLengthValidator(int requiredLength)
+        {
+            this.requiredLength = requiredLength;
+        }
+
+        public Task<IdentityResult> ValidateAsync(string item)
+        {
+            return (item ?? "").Length < requiredLength ? IdentityResult.Done("Passwords must be at least " + requiredLength + " characters.") : IdentityResult.Done();
+        }
+    }
+
     public class UserManager<TUser> where TUser : IdentityUser
     {
         private readonly IdentityDbContext<TUser> context;
@@ -65,8 +80,10 @@ namespace Microsoft.AspNet.Identity
         public UserManager(IdentityDbContext<TUser> context)
         {
             this.context = context;
+            PasswordValidator = new MinimumLengthValidator(6);
         }
 
+        public MinimumLengthValidator PasswordValidator { get; private set; }
         public IQueryable<TUser> Users { get { return context.Users; } }
 
         public Task<TUser> FindByNameAsync(string userName)
@@ -84,13 +101,14 @@ namespace Microsoft.AspNet.Identity
         public Task<IdentityResult> CreateAsync(TUser user, string password)
         {
             IdentityResult result = Validate(user);
-            if (result.Succeeded && (password ?? "").Length < 6)
+            if (result.Succeeded)
             {
-                return IdentityResult.Done("Passwords must be at least 6 characters.");
+                result = PasswordValidator.ValidateAsync(password).Result;
             }
             if (result.Succeeded)
             {
                 user.PasswordHash = new PasswordHasher().HashPassword(password);
+                user.SecurityStamp = Guid.NewGuid().ToString();
                 Database.Users.Add(user);
             }
             return Task.FromResult(result);

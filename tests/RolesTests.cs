@@ -8,12 +8,15 @@ namespace AspIdentityWeb1.Tests
         private readonly Site admin = Site.Admin();
 
         [Fact]
-        public void CreateShowsTheNewRoleInTheList()
+        public void CreateShowsTheNewRoleInTheListAndBringsATakenNameBack()
         {
             string role = Site.Unique("role");
             admin.CreateRole(role);
             Assert.Contains("Role created successfully !", admin.Page);
             Assert.Contains("<td>" + role + "</td>", admin.Page);
+            admin.CreateRole(role.ToUpper());
+            Assert.Contains("Name " + role.ToUpper() + " is already taken.", admin.Page);
+            Assert.Contains("value=\"" + role.ToUpper() + "\"", admin.Page);
         }
 
         [Fact]

@@ -106,15 +106,21 @@ namespace AspIdentityWeb1.Tests
         }
 
         [Fact]
-        public void SetPasswordReplacesTheOldPassword()
+        public void SetPasswordReplacesTheOldPasswordAndEndsTheSignInsButRefusesAShortOne()
         {
             string user = Site.Unique("user");
             admin.CreateUser(user, user + "@example.com");
+            Site signedIn = Site.SignIn(user, Site.UserPassword);
+            admin.Get("/Users/SetPassword?userName=" + user);
+            admin.Post("/Users/SetPassword", "UserName", user, "Password", "short");
+            Assert.Contains("User update failed.", admin.Page);
             admin.Get("/Users/SetPassword?userName=" + user);
             admin.Post("/Users/SetPassword", "UserName", user, "Password", "another1");
             Assert.Contains("User is updated in the system.", admin.Page);
             Assert.Equal("/Account/Login", Site.SignIn(user, Site.UserPassword).Url);
             Assert.Equal("/", Site.SignIn(user, "another1").Url);
+            signedIn.Get("/Private/Index");
+            Assert.StartsWith("/Account/Login", signedIn.Url);
         }
 
         [Fact]

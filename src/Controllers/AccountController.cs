@@ -1,5 +1,6 @@
 using AspIdentityWeb1.Models;
 using System.Threading.Tasks;
+using System.Web;
 using System.Web.Mvc;
 using System.Web.Security;
 
@@ -24,7 +25,11 @@ namespace AspIdentityWeb1.Controllers
                 ViewBag.ReturnUrl = returnUrl;
                 return View();
             }
-            FormsAuthentication.SetAuthCookie(user.UserName, false);
+            // The ticket keeps the user's SecurityStamp, so that a new one ends this sign-in.
+            HttpCookie cookie = FormsAuthentication.GetAuthCookie(user.UserName, false);
+            FormsAuthenticationTicket ticket = FormsAuthentication.Decrypt(cookie.Value);
+            cookie.Value = FormsAuthentication.Encrypt(new FormsAuthenticationTicket(1, user.UserName, ticket.IssueDate, ticket.Expiration, false, user.SecurityStamp));
+            Response.Cookies.Add(cookie);
             if (Url.IsLocalUrl(returnUrl))
             {
                 return Redirect(returnUrl);

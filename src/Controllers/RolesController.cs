@@ -42,16 +42,20 @@ namespace AspIdentityWeb1.Controllers
                     Name = RoleName
                 };
                 IdentityResult result = await RoleManager.CreateAsync(role);
-                PostSuccessMessage("Role created successfully !");
-                return RedirectToAction("Index");
+                if (result.Succeeded)
+                {
+                    PostSuccessMessage("Role created successfully !");
+                    return RedirectToAction("Index");
+                }
+                PostErrorMessage(result.Errors.First());
             }
             catch
             {
                 PostErrorMessage("Role creation failed");
             }
-            // Reached only when an exception was thrown; the typed role name goes back to the
-            // Create view.
-            return View("Create", RoleName);
+            // Reached when the creation failed or threw; the typed role name goes back to the
+            // Create view as its model.
+            return View("Create", (object)RoleName);
         }
         [HttpPost]
         [ValidateAntiForgeryToken]
@@ -62,8 +66,10 @@ namespace AspIdentityWeb1.Controllers
                 var role = RoleManager.FindByName(roleName);
                 var result = await RoleManager.DeleteAsync(role);
 
-               
-                PostSuccessMessage("Role is deleted successfully !");
+                if (result.Succeeded)
+                    PostSuccessMessage("Role is deleted successfully !");
+                else
+                    PostErrorMessage("Role deletion failed.");
             }
             catch
             {

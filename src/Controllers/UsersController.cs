@@ -168,6 +168,7 @@ namespace AspIdentityWeb1.Controllers
                     catch (Exception)
                     {
                         result = false;
+                        PostErrorMessage("User creation failed.");
                     }
                     finally
                     {
@@ -271,14 +272,17 @@ namespace AspIdentityWeb1.Controllers
                 ApplicationUser user = await UserManager.FindByNameAsync(userPwdModel.UserName);
                 if(user != null)
                 {
-                    // The hash is written directly instead of going through the password
-                    // validators, so no password policy beyond ModelState is applied;
-                    // SecurityStamp is left unchanged.
-                    PasswordHasher passGen = new PasswordHasher();
-                    string pwdHash = passGen.HashPassword(userPwdModel.Password);
-                    user.PasswordHash = pwdHash;
-
-                    IdentityResult setPwdResult = await UserManager.UpdateAsync(user);
+                    // The password policy applies, and a new SecurityStamp ends the user's
+                    // existing sign-ins.
+                    IdentityResult setPwdResult = await UserManager.PasswordValidator.ValidateAsync(userPwdModel.Password);
+                    if (setPwdResult.Succeeded)
+                    {
+                        PasswordHasher passGen = new PasswordHasher();
+                        string pwdHash = passGen.HashPassword(userPwdModel.Password);
+                        user.PasswordHash = pwdHash;
+                        user.SecurityStamp = Guid.NewGuid().ToString();
+                        setPwdResult = await UserManager.UpdateAsync(user);
+                    }
                     result = setPwdResult.Succeeded;
                     if(result)
                         PostSuccessMessage("User is updated in the system.");
@@ -437,7 +441,7 @@ namespace AspIdentityWeb1.Controllers
                     {
                         if (!result2)
                         {
-                            PostSuccessMessage("User's roles modification failed!");
+                            PostErrorMessage("User's roles modification failed!");
                             transaction.Rollback();
                         }
                     }
