@@ -400,7 +400,7 @@ namespace AspIdentityWeb1.Controllers
             else
             {
                 IdentityResult result = null;
-                var result2 = true;
+                var succeeded = true;
               
                 var ctx = HttpContext.GetOwinContext().Get<ApplicationDbContext>();
                 // The transaction is opened on the OWIN context's ApplicationDbContext; this only
@@ -414,17 +414,17 @@ namespace AspIdentityWeb1.Controllers
                         {
                             // Runs inside the same transaction as the add below, so a failed add
                             // after a successful removal is undone by the rollback in finally;
-                            // result2 stays true when nothing is removed so the add still runs.
+                            // succeeded stays true when nothing is removed so the add still runs.
                             result = await UserManager.RemoveFromRolesAsync(user.Id, rolesToRemove);
-                            result2 = result.Succeeded;
+                            succeeded = result.Succeeded;
                         }
-                        if (result2)
+                        if (succeeded)
                         {
                             // AddToRolesAsync is called even when rolesToAdd is empty; Commit
                             // follows only its success, else finally rolls back.
                             result = await UserManager.AddToRolesAsync(user.Id, rolesToAdd);
-                            result2 = result.Succeeded;
-                            if (result2)
+                            succeeded = result.Succeeded;
+                            if (succeeded)
                             {
                                 PostSuccessMessage("User's roles modified successfully!");
                                 transaction.Commit();
@@ -435,11 +435,11 @@ namespace AspIdentityWeb1.Controllers
                     {
                         // Any exception, including a failed Commit, turns into a rollback rather
                         // than an error page, and the action still redirects back to ModifyRoles.
-                        result2 = false;
+                        succeeded = false;
                     }
                     finally
                     {
-                        if (!result2)
+                        if (!succeeded)
                         {
                             PostErrorMessage("User's roles modification failed!");
                             transaction.Rollback();
