@@ -277,9 +277,7 @@ namespace AspIdentityWeb1.Controllers
                     IdentityResult setPwdResult = await UserManager.PasswordValidator.ValidateAsync(userPwdModel.Password);
                     if (setPwdResult.Succeeded)
                     {
-                        PasswordHasher passGen = new PasswordHasher();
-                        string pwdHash = passGen.HashPassword(userPwdModel.Password);
-                        user.PasswordHash = pwdHash;
+                        user.PasswordHash = new PasswordHasher().HashPassword(userPwdModel.Password);
                         user.SecurityStamp = Guid.NewGuid().ToString();
                         setPwdResult = await UserManager.UpdateAsync(user);
                     }
@@ -307,14 +305,14 @@ namespace AspIdentityWeb1.Controllers
             {
                 return new List<ApplicationUserEditViewModel>();
             }
-            List<ApplicationUserEditViewModel> UsersVM = new List<ApplicationUserEditViewModel>(users.Count);
+            List<ApplicationUserEditViewModel> usersVM = new List<ApplicationUserEditViewModel>(users.Count);
             // Roles are loaded once and shared by all view models rather than queried per user.
             var roles=this.RoleManager.Roles.ToList();
             foreach (ApplicationUser user in users)
             {
-                UsersVM.Add(new ApplicationUserEditViewModel(user, roles));
+                usersVM.Add(new ApplicationUserEditViewModel(user, roles));
             }
-            return UsersVM;
+            return usersVM;
         }
 
         private UserRoleEditViewModel GetUserViewModel(ApplicationUser user)
@@ -356,13 +354,10 @@ namespace AspIdentityWeb1.Controllers
         [HttpGet]
         public async Task<ActionResult> ModifyRoles(string userName)
         {
-            ApplicationUser user = null;
-            UserRoleEditViewModel userRolesModel = null;
-
-            user = await UserManager.FindByNameAsync(userName);
+            ApplicationUser user = await UserManager.FindByNameAsync(userName);
             if (user != null)
             {
-                userRolesModel = GetUserViewModel(user);
+                UserRoleEditViewModel userRolesModel = GetUserViewModel(user);
                 return View(userRolesModel);
             }
 
